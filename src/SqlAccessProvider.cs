@@ -4,6 +4,7 @@ using System.Data;
 using System.Data.Common;
 using System.Data.SqlClient;
 using Sage.Data.AOF;
+using Sage.Diagnostics;
 
 namespace Sage.Data.Sql
 {
@@ -12,6 +13,11 @@ namespace Sage.Data.Sql
     /// </summary>
     public class SqlAccessProvider : DataAccessProvider, ISupportUpdateNotification
     {
+        static SqlAccessProvider()
+        {
+            ExceptionHandler.Register(new SqlExceptionHandler());
+        }
+
         /// <summary>
         ///   Initializes a new instance of the <see cref="SqlAccessProvider" /> class.
         /// </summary>
@@ -472,12 +478,12 @@ namespace Sage.Data.Sql
                     string parameterName = row[StringResources.COLUMN_NAME].ToString().Remove(0, 1);
 
                     bool NullColumnMapping = sourceColumn.StartsWith("@NullMapper_");
-                    if (NullColumnMapping) parameterName = parameterName.Remove(0, "@NullMapper_".Length);
+                    if (NullColumnMapping) parameterName = sourceColumn.Remove(0, "@NullMapper_".Length);
 
                     // After "@NullMapper_" is stripped, the name has no "@" before "Original",
                     // hence the second test. For example, "@NullMapper_OriginalId" becomes "Id"
                     // with null mapping set and the Original version.
-                    bool original = sourceColumn.StartsWith("@Original") || (sourceColumn.StartsWith("Original") && NullColumnMapping);
+                    bool original = sourceColumn.StartsWith("@Original") || (parameterName.StartsWith("Original") && NullColumnMapping);
                     if (original) parameterName = parameterName.Remove(0, "Original".Length);
 
                     // The SQL type name is parsed into SqlDbType ignoring case. A type with no
@@ -548,9 +554,7 @@ namespace Sage.Data.Sql
         {
             SqlCommand cmd = connection.CreateCommand() as SqlCommand;
             cmd.CommandText = Sql.StringResources.GetParameters;
-            // The text run is the SELECT kept in the resource, yet the command type is
-            // StoredProcedure.
-            cmd.CommandType = CommandType.StoredProcedure;
+            cmd.CommandType = CommandType.Text;
             // The procedure name is passed as a parameter, and OBJECT_ID resolves it on the
             // server.
             cmd.Parameters.AddWithValue(Sql.StringResources.ProcedureNameParameter, command); 
