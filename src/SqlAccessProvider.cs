@@ -494,7 +494,7 @@ namespace Sage.Data.Sql
                                                               Convert.ToInt32(row[StringResources.PRECISION]),
                                                               parameterName);
                     paramater.SourceColumnNullMapping = NullColumnMapping;
-                    paramater.SourceVersion = (original) ? DataRowVersion.Original : DataRowVersion.Proposed;
+                    paramater.SourceVersion = (original) ? DataRowVersion.Original : DataRowVersion.Current;
 
                     command.Parameters.Add(paramater);
                 }
