@@ -41,7 +41,11 @@ class Program
         }
         catch (SqlException exception)
         {
-            return ExceptionHandler.Handle(exception) == ExceptionHandler.Action.HandledQuitAppWarning ? 1 : 2;
+            if (ExceptionHandler.Handle(exception) == ExceptionHandler.Action.HandledQuitAppWarning)
+            {
+                return 1;
+            }
+            throw;
         }
     }
 
