@@ -39,6 +39,11 @@ public class SqlAccessProviderTests
         return dataSet.Tables[table];
     }
 
+    static string[] ItemNames()
+    {
+        return Fill("Items", "SELECT * FROM Items").Rows.Cast<DataRow>().Select(row => row["Name"] as string).ToArray();
+    }
+
     [Fact]
     public void FillLoadsRowsWithPrimaryKeyAndNegativeIdentity()
     {
@@ -95,7 +100,7 @@ public class SqlAccessProviderTests
         provider.Update(dataSet, adapter);
 
         Assert.Equal(new[] { "ing Update", "ed Update", "ing Delete", "ed Delete", "ing Insert", "ed Insert" }, events);
-        string[] names = Fill("Items", "SELECT * FROM Items").Rows.Cast<DataRow>().Select(row => row["Name"] as string).ToArray();
+        string[] names = ItemNames();
         Assert.Contains("first", names);
         Assert.Contains("added", names);
         Assert.DoesNotContain("two", names);
@@ -114,7 +119,7 @@ public class SqlAccessProviderTests
         provider.Update(dataSet, DataViewRowState.Deleted, adapter);
 
         Assert.Equal(DataRowState.Added, added.RowState);
-        string[] names = Fill("Items", "SELECT * FROM Items").Rows.Cast<DataRow>().Select(row => row["Name"] as string).ToArray();
+        string[] names = ItemNames();
         Assert.DoesNotContain("three", names);
         Assert.DoesNotContain("pending", names);
     }

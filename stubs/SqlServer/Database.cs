@@ -150,11 +150,12 @@ CREATE TEMP VIEW sys_index_columns AS SELECT m.rowid AS object_id, l.seq + 1 AS 
             {
                 return null;
             }
-            if (procedures.TryGetValue(name.Trim('[', ']'), out procedure))
+            name = name.Trim('[', ']');
+            if (procedures.TryGetValue(name, out procedure))
             {
                 return procedure.Id;
             }
-            using (SqliteDataReader reader = Query("SELECT rowid FROM main.sqlite_master WHERE type = 'table' AND name = $name COLLATE NOCASE", new Argument("$name", name.Trim('[', ']'))))
+            using (SqliteDataReader reader = Query("SELECT rowid FROM main.sqlite_master WHERE type = 'table' AND name = $name COLLATE NOCASE", new Argument("$name", name)))
             {
                 return reader.Read() ? reader.GetValue(0) : null;
             }
