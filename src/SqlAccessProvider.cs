@@ -81,28 +81,32 @@ namespace Sage.Data.Sql
                 string key = String.Format("{0}{1}{2}", connection.ConnectionString, Environment.NewLine, dataTable.TableName);
 
                 DataTable uniqueIndexTable = null;
-                // The cache is static and shared by every instance. Nothing here locks it, and
-                // entries never expire, so index changes made after the first load are not seen.
-                if (!uniqueIndexCache.ContainsKey(key))
+                // The cache is static and shared by every instance. It is locked while it is
+                // read and filled, and entries never expire, so index changes made after the
+                // first load are not seen.
+                lock (uniqueIndexCache)
                 {
-                    IDbCommand command = connection.CreateCommand();
-                    // Single quotes are doubled because the table name is embedded as a string
-                    // literal in the EXEC text. A null name becomes an empty literal.
-                    string quotedTableName = (dataTable.TableName ?? String.Empty).Replace("'", "''");
-                    ApplyCommandInfo(command, String.Format("EXEC [GetUniqueIndexes] '{0}'", quotedTableName));
+                    if (!uniqueIndexCache.ContainsKey(key))
+                    {
+                        IDbCommand command = connection.CreateCommand();
+                        // Single quotes are doubled because the table name is embedded as a string
+                        // literal in the EXEC text. A null name becomes an empty literal.
+                        string quotedTableName = (dataTable.TableName ?? String.Empty).Replace("'", "''");
+                        ApplyCommandInfo(command, String.Format("EXEC [GetUniqueIndexes] '{0}'", quotedTableName));
 
-                    SqlDataAdapter adapter = GetDataAdapter(command, false) as SqlDataAdapter;
+                        SqlDataAdapter adapter = GetDataAdapter(command, false) as SqlDataAdapter;
 
-                    uniqueIndexTable = new DataTable();
-                    // The result must have IndexName and ColumnName columns of type string. A null
-                    // in either one fails the cast.
-                    adapter.Fill(uniqueIndexTable);
+                        uniqueIndexTable = new DataTable();
+                        // The result must have IndexName and ColumnName columns of type string. A null
+                        // in either one fails the cast.
+                        adapter.Fill(uniqueIndexTable);
 
-                    uniqueIndexCache.Add(key, uniqueIndexTable);
-                }
-                else
-                {
-                    uniqueIndexTable = uniqueIndexCache[key];
+                        uniqueIndexCache.Add(key, uniqueIndexTable);
+                    }
+                    else
+                    {
+                        uniqueIndexTable = uniqueIndexCache[key];
+                    }
                 }
 
                 List<string> invalidIndexNames = new List<string>();
