@@ -493,14 +493,14 @@ namespace Sage.Data.Sql
                     // The SQL type name is parsed into SqlDbType ignoring case. A type with no
                     // enum member of the same name throws.
                     SqlDbType typeName = (SqlDbType)System.Enum.Parse(typeof(SqlDbType), row[StringResources.TYPE_NAME].ToString(), true);
-                    SqlParameter paramater = new SqlParameter(sourceColumn,
+                    SqlParameter parameter = new SqlParameter(sourceColumn,
                                                               typeName,
                                                               Convert.ToInt32(row[StringResources.PRECISION]),
                                                               parameterName);
-                    paramater.SourceColumnNullMapping = NullColumnMapping;
-                    paramater.SourceVersion = (original) ? DataRowVersion.Original : DataRowVersion.Current;
+                    parameter.SourceColumnNullMapping = NullColumnMapping;
+                    parameter.SourceVersion = (original) ? DataRowVersion.Original : DataRowVersion.Current;
 
-                    command.Parameters.Add(paramater);
+                    command.Parameters.Add(parameter);
                 }
             }
         }
