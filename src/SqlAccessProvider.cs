@@ -290,7 +290,7 @@ namespace Sage.Data.Sql
             }
 
             SqlRowUpdatedEventHandler sqlDataAdapter_RowUpdated = (sender, e) => RaiseRowUpdated(sender, e);
-            SqlRowUpdatingEventHandler sqlDataAdapter_RowUpdating = (sender, e) => RaiseRowUpdating(sender, e); ;
+            SqlRowUpdatingEventHandler sqlDataAdapter_RowUpdating = (sender, e) => RaiseRowUpdating(sender, e);
 
             try
             {
@@ -367,7 +367,7 @@ namespace Sage.Data.Sql
                     try
                     {
                         IDbCommand command = connection.CreateCommand();
-                        command.CommandText = String.Format("EXEC [GetUTCTableColumns]");
+                        command.CommandText = "EXEC [GetUTCTableColumns]";
                         SqlDataAdapter sqlAdapter = GetDataAdapter(command, false) as SqlDataAdapter;
                         sqlAdapter.Fill(table);
                     }
@@ -479,7 +479,7 @@ namespace Sage.Data.Sql
                     string sourceColumn = row[StringResources.COLUMN_NAME].ToString();
                     // Removing the first character drops the leading "@". For example,
                     // "@OriginalName" becomes the source column "Name".
-                    string parameterName = row[StringResources.COLUMN_NAME].ToString().Remove(0, 1);
+                    string parameterName = sourceColumn.Remove(0, 1);
 
                     bool NullColumnMapping = sourceColumn.StartsWith("@NullMapper_");
                     if (NullColumnMapping) parameterName = sourceColumn.Remove(0, "@NullMapper_".Length);
@@ -557,11 +557,11 @@ namespace Sage.Data.Sql
         public static DataTable GetParameters(IDbConnection connection, string command)
         {
             SqlCommand cmd = connection.CreateCommand() as SqlCommand;
-            cmd.CommandText = Sql.StringResources.GetParameters;
+            cmd.CommandText = StringResources.GetParameters;
             cmd.CommandType = CommandType.Text;
             // The procedure name is passed as a parameter, and OBJECT_ID resolves it on the
             // server.
-            cmd.Parameters.AddWithValue(Sql.StringResources.ProcedureNameParameter, command); 
+            cmd.Parameters.AddWithValue(StringResources.ProcedureNameParameter, command); 
 
             SqlDataAdapter da = new SqlDataAdapter(cmd);
             DataTable table = new DataTable();
