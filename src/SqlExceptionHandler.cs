@@ -38,14 +38,14 @@ namespace Sage.Data.Sql
                                 // Every handled number quits the application with a warning, and
                                 // ReportException shows the message built by
                                 // TranslateExceptionToErrorInfo.
-                                action  = Sage.Diagnostics.ExceptionHandler.Action.HandledQuitAppWarning;
+                                action = ExceptionHandler.Action.HandledQuitAppWarning;
                                 customHandler = new ExceptionHandler.CustomHandler(this.ReportException);
                                 ErrorTrace.WriteLine(this,"{0} error number ",sqlError.Number);
                                 break;
                             }
 
                         default:
-                            ErrorTrace.WriteLine(this,"SQL Error {0} is not handled.",new string[]{sqlError.Number.ToString()});
+                            ErrorTrace.WriteLine(this,"SQL Error {0} is not handled.",sqlError.Number);
                             break;
                     }
 
