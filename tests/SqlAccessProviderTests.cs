@@ -21,7 +21,7 @@ public class SqlAccessProviderTests
         return String.Format("Data Source=127.0.0.1,{0};Initial Catalog=Test;User ID=sa;Password=Secret#1", server.Start(0));
     }
 
-    // The caller's part of job 6: an adapter whose UpdateCommand is a procedure with no parameters.
+    // An adapter whose UpdateCommand is a procedure with no parameters.
     class ProcedureProvider : SqlAccessProvider
     {
         protected override IDbDataAdapter CreateDataAdapter(IDbCommand selectCommand)
